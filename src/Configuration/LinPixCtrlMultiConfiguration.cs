@@ -43,7 +43,7 @@ public class LinPixCtrlMultiConfiguration
     public void InterpolateFromConfigJSON(string? path = null)
     {
         path ??= ConfigFileSearch.Find(SearchNames);
-        if (path == null) return;
+        if (!File.Exists(path)) return;
 
         var loaded = TryReadAll(path);
         if (loaded == null) return;
