@@ -103,15 +103,16 @@ public partial class MainViewModel : ObservableObject
                     var linPixRowEntry = new LINPixRowEntry(dev_serials[i], gref[i]);
                     Dispatcher.UIThread.Post(() => { LinPixes.Add(linPixRowEntry); });
 
-                    // Only the first config entry with this serial is applied. If applying it
-                    // throws, the queued row is removed again after its queued add.
+                    // Only the first config entry with this serial is applied, its photocathode
+                    // state only while the override flag is off. If applying it throws, the
+                    // queued row is removed again after its queued add.
                     var sreflist = _config.Detectors.Where(x => x.Description == dev_serials[i]).ToList();
                     if (sreflist.Count != 0)
                     {
                         var sref = sreflist.First();
                         try
                         {
-                            linPixRowEntry.Controller.PhotocathodeOn = sref.PhotoCathode;
+                            if (!_config.IgnorePhotocathodeSettingFromConfig) linPixRowEntry.Controller.PhotocathodeOn = sref.PhotoCathode;
                             linPixRowEntry.Controller.HighVoltage = sref.HighVoltage;
                             linPixRowEntry.Controller.ZeroCross = sref.ZeroCross;
                             linPixRowEntry.Controller.Threshold = sref.Threshold;

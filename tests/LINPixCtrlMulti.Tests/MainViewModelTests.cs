@@ -90,6 +90,16 @@ public class MainViewModelTests
     }
 
     [AvaloniaFact]
+    public void IgnoredPhotocathodeSettingLeavesTheSavedDetectorOffWithItsLevels()
+    {
+        var viewModel = Start(ignorePhotocathode: true);
+
+        var saved = Row(viewModel, "SIM0001");
+        Assert.Equal((false, 1500, 700, 300), (saved.Controller.PhotocathodeOn, saved.Controller.HighVoltage,
+            saved.Controller.ZeroCross, saved.Controller.Threshold));
+    }
+
+    [AvaloniaFact]
     public void SelectingARowOpensItAndClosingResetsTheEditValues()
     {
         var viewModel = Start();
