@@ -348,7 +348,7 @@ public partial class MainViewModel : ObservableObject
     {
         int v = 0;
         for (int i = 0; i < str.Length; i++)
-            if (char.IsDigit(str[i])) { v *= 10; v += str[i] - '0'; }
+            if (char.IsDigit(str[i])) { v *= 10; v += str[i] - '0'; v = Math.Min(v, 0x1000); }
         return Clamp12Bits(v);
     }
 

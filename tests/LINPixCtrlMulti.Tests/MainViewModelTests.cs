@@ -134,6 +134,9 @@ public class MainViewModelTests
 
         Assert.Equal(("23", "4095", "100"), (viewModel.HvString, viewModel.Z0String, viewModel.LlString));
         Until(() => detector.HighVoltage == 23 && detector.ZeroCross == 4095 && detector.Threshold == 100);
+
+        viewModel.SetHvCommandCommand.Execute("12345678901");
+        Assert.Equal("4095", viewModel.HvString);
     }
 
     [AvaloniaFact]
