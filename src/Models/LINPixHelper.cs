@@ -2,7 +2,7 @@
  * Turns a list of USB devices into the sorted names of detectors whose four interface channels are
  * all present at consecutive locations. Each description loses the "LINPix " prefix and the " A"
  * to " D" suffixes, and the results are deduplicated and sorted. A name is kept only when exactly
- * four devices contain it and their LocIds rise by one in description order.
+ * four devices strip to it and their LocIds rise by one in description order.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -39,7 +39,8 @@ public class LINPixHelper
         {
             var validAll = false;
             var validA = false;
-            var channels = devs.Where(dev => dev.Description.Contains(devList[i])).ToList();
+            var channels = devs.Where(dev => dev.Description.Replace("LINPix ", "").Replace(" A", "").Replace(" B", "")
+                .Replace(" C", "").Replace(" D", "") == devList[i]).ToList();
             if (channels.Count != 4)
                 continue;
             validAll = true;

@@ -1,6 +1,7 @@
 /*
  * Tests LINPixHelper.LINPixesFromDevices: a detector with four channels at consecutive LocIds is
- * kept, one with a gap in its LocIds or a missing channel is dropped.
+ * kept, also when its name is part of another's, and one with a gap in its LocIds or a missing
+ * channel is dropped.
  */
 using System.Collections.Generic;
 using LINPixCtrlMulti.Models;
@@ -24,7 +25,8 @@ public class HelperTests
         devices.AddRange(Channels("Q7", "DCBA", 20, 19, 18, 17));
         devices.AddRange(Channels("K2", "ABCD", 33, 34, 36, 37));
         devices.AddRange(Channels("M5", "ABC", 49, 50, 51));
+        devices.AddRange(Channels("Q71", "ABCD", 65, 66, 67, 68));
 
-        Assert.Equal(["Q7"], LINPixHelper.LINPixesFromDevices(devices));
+        Assert.Equal(["Q7", "Q71"], LINPixHelper.LINPixesFromDevices(devices));
     }
 }
