@@ -2,8 +2,9 @@
  * Loads program settings from a JSON file and copies them onto this instance. The file is either
  * given by path or found by trying the listed names in order. Reading uses a resolver that clears
  * every member's ignored flag, so the photocathode override marked JsonIgnore is still read. When
- * no file is found or the JSON fails to parse, the current values stay unchanged.
+ * no file is found, it cannot be read or the JSON fails to parse, the current values stay unchanged.
  */
+using System;
 using System.IO;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -67,9 +68,9 @@ public class LinPixCtrlMultiConfiguration
             var json = File.ReadAllText(path);
             return JsonConvert.DeserializeObject<LinPixCtrlMultiConfiguration>(json, settings);
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
         {
-            // A malformed file yields null, which the caller treats like a missing file.
+            // A malformed or unreadable file yields null, which the caller treats like a missing file.
             return null!;
         }
     }

@@ -1,7 +1,7 @@
 /*
  * Tests loading the settings: from an explicit path, from the first search name in the current
  * folder, with the Detectors list replaced whole and the JsonIgnore override flag still read, and
- * with the values left as they were when the file is missing or malformed.
+ * with the values left as they were when the file is missing, malformed or locked.
  */
 using System.IO;
 using LINPixCtrlMulti.Configuration;
@@ -55,7 +55,7 @@ public class ConfigurationTests
     }
 
     [Fact]
-    public void MissingOrMalformedFileLeavesTheValuesUnchanged()
+    public void MissingMalformedOrLockedFileLeavesTheValuesUnchanged()
     {
         var folder = NewFolder();
         var malformed = Path.Combine(folder, "malformed.json");
@@ -64,6 +64,8 @@ public class ConfigurationTests
 
         config.InterpolateFromConfigJSON(Path.Combine(folder, "missing.json"));
         config.InterpolateFromConfigJSON(malformed);
+        using (new FileStream(malformed, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            config.InterpolateFromConfigJSON(malformed);
 
         Assert.Equal("kept", Assert.Single(config.Detectors).Description);
     }
