@@ -68,17 +68,17 @@ public partial class MainViewModel : ObservableObject
         lock (_lock)
         {
             _hub.UpdatePhotonPixList();
-            var gref = _hub.PhotonPixList;
+            var photonPixList = _hub.PhotonPixList;
 
-            var dev_serials = gref.Select(o => o.SerialNumber).ToList();
+            var dev_serials = photonPixList.Select(o => o.SerialNumber).ToList();
             var elementsToRemove = new List<LINPixRowEntry>();
             // Row Description holds the serial number (see the constructor call below), so rows
             // whose serial the hub no longer reports are collected for removal.
-            foreach (var lib in LinPixes)
+            foreach (var row in LinPixes)
             {
-                if (!dev_serials.Contains(lib.Description))
+                if (!dev_serials.Contains(row.Description))
                 {
-                    elementsToRemove.Add(lib);
+                    elementsToRemove.Add(row);
                 }
             }
             for (int i = 0; i < elementsToRemove.Count; i++)
@@ -98,26 +98,26 @@ public partial class MainViewModel : ObservableObject
                 if (!existingDevSerials.Contains(dev_serials[i]))
                 {
                     Console.WriteLine("Adding: " + dev_serials[i]);
-                    // gref[i] matches dev_serials[i] because dev_serials was built from gref in
-                    // the same order.
-                    var linPixRowEntry = new LINPixRowEntry(dev_serials[i], gref[i]);
+                    // photonPixList[i] matches dev_serials[i] because dev_serials was built from
+                    // photonPixList in the same order.
+                    var linPixRowEntry = new LINPixRowEntry(dev_serials[i], photonPixList[i]);
                     Dispatcher.UIThread.Post(() => { LinPixes.Add(linPixRowEntry); });
 
                     // Only the first config entry with this serial is applied, its photocathode
                     // state only while the override flag is off. If applying it throws, the
                     // queued row is removed again after its queued add.
-                    var sreflist = _config.Detectors.Where(x => x.Description == dev_serials[i]).ToList();
-                    if (sreflist.Count != 0)
+                    var savedConfigs = _config.Detectors.Where(x => x.Description == dev_serials[i]).ToList();
+                    if (savedConfigs.Count != 0)
                     {
-                        var sref = sreflist.First();
+                        var savedConfig = savedConfigs.First();
                         try
                         {
-                            if (!_config.IgnorePhotocathodeSettingFromConfig) linPixRowEntry.Controller.PhotocathodeOn = sref.PhotoCathode;
-                            linPixRowEntry.Controller.HighVoltage = sref.HighVoltage;
-                            linPixRowEntry.Controller.ZeroCross = sref.ZeroCross;
-                            linPixRowEntry.Controller.Threshold = sref.Threshold;
+                            if (!_config.IgnorePhotocathodeSettingFromConfig) linPixRowEntry.Controller.PhotocathodeOn = savedConfig.PhotoCathode;
+                            linPixRowEntry.Controller.HighVoltage = savedConfig.HighVoltage;
+                            linPixRowEntry.Controller.ZeroCross = savedConfig.ZeroCross;
+                            linPixRowEntry.Controller.Threshold = savedConfig.Threshold;
                             linPixRowEntry.LoadedFromConfig = true;
-                            linPixRowEntry.Label = sref.Label;
+                            linPixRowEntry.Label = savedConfig.Label;
                         }
                         catch (Exception ex)
                         {
@@ -143,45 +143,45 @@ public partial class MainViewModel : ObservableObject
             {
                 try
                 {
-                    var restLiveEntry = LinPixes[i];
+                    var row = LinPixes[i];
                     // The shared PhotocathodeOn is set as well, so the selected row's sync at the
                     // end of this iteration does not switch its photocathode back.
                     if (_allPhotoCathodesOnPending)
                     {
-                        restLiveEntry.Controller.PhotocathodeOn = true;
+                        row.Controller.PhotocathodeOn = true;
                         PhotocathodeOn = true;
                     }
 
                     if (_allPhotoCathodesOffPending)
                     {
-                        restLiveEntry.Controller.PhotocathodeOn = false;
+                        row.Controller.PhotocathodeOn = false;
                         PhotocathodeOn = false;
                     }
 
-                    tempMasterAlarm |= !restLiveEntry.Controller.AlarmOff;
-                    if (restLiveEntry.Controller.PhotocathodeOn == false)
+                    tempMasterAlarm |= !row.Controller.AlarmOff;
+                    if (row.Controller.PhotocathodeOn == false)
                     {
                         tempMasterPhotocathodeStatus = false;
                     }
 
-                    restLiveEntry.Active = false;
+                    row.Active = false;
                     // Controller readings that are null are shown as false or 0.
-                    restLiveEntry.PhotoCathode = restLiveEntry.Controller.PhotocathodeOn ?? false;
-                    restLiveEntry.Alarm = !restLiveEntry.Controller.AlarmOff;
-                    restLiveEntry.HighVoltage = restLiveEntry.Controller.HighVoltage ?? 0;
-                    restLiveEntry.ZeroCrossing = restLiveEntry.Controller.ZeroCross ?? 0;
-                    restLiveEntry.Threshold = restLiveEntry.Controller.Threshold ?? 0;
+                    row.PhotoCathode = row.Controller.PhotocathodeOn ?? false;
+                    row.Alarm = !row.Controller.AlarmOff;
+                    row.HighVoltage = row.Controller.HighVoltage ?? 0;
+                    row.ZeroCrossing = row.Controller.ZeroCross ?? 0;
+                    row.Threshold = row.Controller.Threshold ?? 0;
 
-                    if (restLiveEntry.Description == CurrentDescription)
+                    if (row.Description == CurrentDescription)
                     {
-                        restLiveEntry.Active = true;
+                        row.Active = true;
                     }
 
                     // Only the selected detector receives the edit values. A null controller
                     // reading always differs, so the edit value is written.
-                    if (restLiveEntry.Description != CurrentDescription) continue;
+                    if (row.Description != CurrentDescription) continue;
 
-                    var ctrl = restLiveEntry.Controller;
+                    var ctrl = row.Controller;
                     if (LlValue != ctrl.Threshold)
                     {
                         ctrl.Threshold = LlValue;
