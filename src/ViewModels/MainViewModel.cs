@@ -44,7 +44,7 @@ public partial class MainViewModel : ObservableObject
 
         // The alternative hub is chosen when any configured detector has the description
         // "Run-Sim"; otherwise the PhotonPixHub is used.
-        _hub = _config.Detectors.Where(d => d.Description == "Run-Sim").Select(d => 1).Any()
+        _hub = _config.Detectors.Where(d => d.Description == "Run-Sim").Any()
             ? new CrazyFuckerHub()
             : new PhotonPixHub();
         _lock = new object();
@@ -279,7 +279,7 @@ public partial class MainViewModel : ObservableObject
             // First throws if no row with this Description remains in LinPixes.
             var entry = LinPixes
                 .Where(x => x.Description == value.Description)
-                .ToList().First();
+                .First();
 
             Controller = entry.Controller;
             CurrentDescription = value.Description;
