@@ -15,7 +15,7 @@ namespace LINPixCtrlMulti.Models;
 public class LINPixController : IDisposable
 {
     private readonly bool _ownDevice;
-    private readonly Photonscore.FTDI.Devices.Ft4222CnfMode1 _device;
+    private readonly Ft4222CnfMode1 _device;
 
     private static readonly int SpiHv = 0;
     private static readonly int SpiZ0 = 1;
@@ -27,7 +27,7 @@ public class LINPixController : IDisposable
 	private int _ll;
 	private int _z0;
 	
-    public Photonscore.FTDI.Devices.Ft4222CnfMode1 Device => _device;
+    public Ft4222CnfMode1 Device => _device;
     public bool OwnsDevice => _ownDevice;
 
     /// <summary>
@@ -70,7 +70,7 @@ public class LINPixController : IDisposable
         value &= 0xFFF;        // Make sure that we are not beyond 4095
         // The 12-bit value is left-aligned in the last two bytes: 1000 (0x3E8) becomes 0x30, 0x3E,
         // 0x80.
-        return new byte[] {(byte)0x30, (byte)(value >> 4), (byte)((value & 0xF) << 4)};
+        return new byte[] {0x30, (byte)(value >> 4), (byte)((value & 0xF) << 4)};
     }
 
     public int HighVoltage
