@@ -38,7 +38,7 @@ public class LINPixHelper
         for (var i = 0; i < devList.Count; i++)
         {
             var validAll = false;
-            var validA = false;
+            var consecutiveLocIds = false;
             var channels = devs.Where(dev => dev.Description.Replace("LINPix ", "").Replace(" A", "").Replace(" B", "")
                 .Replace(" C", "").Replace(" D", "") == devList[i]).ToList();
             if (channels.Count != 4)
@@ -52,10 +52,10 @@ public class LINPixHelper
             var stepCD = ordered[3].LocId - ordered[2].LocId;
             if (stepAB == 1 && stepBC == 1 && stepCD == 1)
             {
-                validA = true;
+                consecutiveLocIds = true;
             }
 
-            if (validAll & validA)
+            if (validAll & consecutiveLocIds)
             {
                 devListValid.Add(devList[i]);
             }
