@@ -56,7 +56,7 @@ public class LinPixCtrlMultiConfiguration
         IgnorePhotocathodeSettingFromConfig = loaded.IgnorePhotocathodeSettingFromConfig;
     }
 
-    private static LinPixCtrlMultiConfiguration TryReadAll(string path)
+    private static LinPixCtrlMultiConfiguration? TryReadAll(string path)
     {
         try
         {
@@ -71,7 +71,7 @@ public class LinPixCtrlMultiConfiguration
         catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
         {
             // A malformed or unreadable file yields null, which the caller treats like a missing file.
-            return null!;
+            return null;
         }
     }
     
