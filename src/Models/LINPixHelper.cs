@@ -24,12 +24,7 @@ public class LINPixHelper
             var cmp = devs[i].Description;
             if (cmp.Contains("LINPix ") || !usedOnly)
             {
-                cmp = cmp.Replace("LINPix ", "");
-                cmp = cmp.Replace(" A", "");
-                cmp = cmp.Replace(" B", "");
-                cmp = cmp.Replace(" C", "");
-                cmp = cmp.Replace(" D", "");
-                devList.Add(cmp);
+                devList.Add(StripName(cmp));
             }
         }
         devList = devList.Distinct().ToList();
@@ -39,8 +34,7 @@ public class LINPixHelper
         {
             var validAll = false;
             var consecutiveLocIds = false;
-            var channels = devs.Where(dev => dev.Description.Replace("LINPix ", "").Replace(" A", "").Replace(" B", "")
-                .Replace(" C", "").Replace(" D", "") == devList[i]).ToList();
+            var channels = devs.Where(dev => StripName(dev.Description) == devList[i]).ToList();
             if (channels.Count != 4)
                 continue;
             validAll = true;
@@ -61,5 +55,18 @@ public class LINPixHelper
             }
         }
         return devListValid;
+    }
+
+    /// <summary>
+    /// Drops the "LINPix " prefix and the " A" to " D" channel suffixes from a device description.
+    /// </summary>
+    private static string StripName(string cmp)
+    {
+        cmp = cmp.Replace("LINPix ", "");
+        cmp = cmp.Replace(" A", "");
+        cmp = cmp.Replace(" B", "");
+        cmp = cmp.Replace(" C", "");
+        cmp = cmp.Replace(" D", "");
+        return cmp;
     }
 }
