@@ -44,7 +44,7 @@ public partial class MainViewModel : ObservableObject
 
         // The alternative hub is chosen when any configured detector has the description
         // "Run-Sim"; otherwise the PhotonPixHub is used.
-        _hub = _config.Detectors.Where(d => d.Description == "Run-Sim").Any()
+        _hub = _config.Detectors.Any(d => d.Description == "Run-Sim")
             ? new CrazyFuckerHub()
             : new PhotonPixHub();
         _lock = new object();
@@ -277,9 +277,7 @@ public partial class MainViewModel : ObservableObject
         else
         {
             // First throws if no row with this Description remains in LinPixes.
-            var entry = LinPixes
-                .Where(x => x.Description == value.Description)
-                .First();
+            var entry = LinPixes.First(x => x.Description == value.Description);
 
             Controller = entry.Controller;
             CurrentDescription = value.Description;
